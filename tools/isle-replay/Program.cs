@@ -38,7 +38,7 @@ internal class Program
             }
 
             ReplayEnvelope envelope = ReplayEnvelope.Read(file);
-            using FArchive archive = new BinaryReader(file);
+            using FArchive archive = new Unreal.Core.BinaryReader(file);
             GatewayReader reader = new(envelope);
             Replay replay = reader.ReadReplay(archive);
             // Duration is converted from milliseconds to seconds, for example 90500 ms becomes
