@@ -106,12 +106,12 @@ internal static class ReplayWriter
         params Bits[] properties)
     {
         var data = new Bits().Packed(guid).Packed(archetype).Add(at is null ? 0u : 1u, 1);
-        if (at is var (x, y, z))
-            data.Vector(x, y, z);
-        return Bunch(channel, true, false, Concat(data, properties));
+        if (at is { } point)
+            data.Vector(point.X, point.Y, point.Z);
+        return Bunch(channel, true, false, Join(data, properties));
     }
 
-    public static Bits Update(uint channel, params Bits[] properties) => Bunch(channel, false, false, Concat(new(), properties));
+    public static Bits Update(uint channel, params Bits[] properties) => Bunch(channel, false, false, Join(new(), properties));
     public static Bits Close(uint channel) => Bunch(channel, false, true, new());
 
     // Dinosaur fields: 0 ReplicatedMovement, 1 SteamId, 2 PlayerState; the player state's: 0 PlayerNamePrivate.
@@ -135,12 +135,7 @@ internal static class ReplayWriter
     private static Bits Bunch(uint channel, bool open, bool close, Bits data) =>
         new Bits().Add(open ? 1u : 0, 1).Add(close ? 1u : 0, 1).Packed(channel).Packed((uint)data.Count).Add(data);
 
-    private static Bits Concat(Bits data, Bits[] properties)
-    {
-        foreach (var property in properties)
-            data.Add(property);
-        return data;
-    }
+    private static Bits Join(Bits first, IEnumerable<Bits> rest) => rest.Aggregate(first, (all, next) => all.Add(next));
 
     private static void Frame(BinaryWriter data, float time, Bits[] bunches, bool exports)
     {
@@ -163,7 +158,7 @@ internal static class ReplayWriter
         }
         if (bunches.Length > 0)
         {
-            var packet = bunches.Aggregate(new Bits(), (all, bunch) => all.Add(bunch)).ToArray(terminated: true);
+            var packet = Join(new(), bunches).ToArray(terminated: true);
             data.Write(packet.Length); data.Write(packet);
         }
         data.Write(0);
