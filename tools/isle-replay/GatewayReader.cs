@@ -14,7 +14,6 @@ using Unreal.Core.Models.Enums;
 sealed class GatewayReader(ReplayEnvelope envelope)
     : ReplayReader<Replay>
 {
-    private ReplayEnvelope e = envelope;
     private const string MapPackage = "/Game/TheIsle/Maps/Game/Gateway/Gateway";
     private const string DinosaurPackage = "/Game/TheIsle/Core/Characters/Dinosaurs/";
 
@@ -44,7 +43,7 @@ sealed class GatewayReader(ReplayEnvelope envelope)
     {
         // The header chunk count must match the chunks read. At least one frame must exist, and
         // the caller's duration must equal the header's milliseconds divided by 1000.
-        if (chunks != e.DataChunks || FrameCount == 0 || recordedDuration != e.DurationMs / 1000.0)
+        if (chunks != envelope.DataChunks || FrameCount == 0 || recordedDuration != envelope.DurationMs / 1000.0)
             throw new InvalidDataException("The parser did not consume the expected replay data chunks.");
         var actors = tracks.Where(track => track.Positions.Count != 0).ToArray();
         if (actors.Length == 0)
@@ -59,9 +58,9 @@ sealed class GatewayReader(ReplayEnvelope envelope)
         // The header is read from an exact slice of the envelope's declared size. It must be
         // consumed fully, with the version values copied back onto the outer archive so later
         // chunks parse with them.
-        if (archive.Position != e.HeaderOffset)
+        if (archive.Position != envelope.HeaderOffset)
             throw new InvalidDataException("Unexpected network header position.");
-        using var headerArchive = new Unreal.Core.BinaryReader(archive.ReadMemory(e.HeaderBytes))
+        using var headerArchive = new Unreal.Core.BinaryReader(archive.ReadMemory(envelope.HeaderBytes))
         {
             ReplayVersion = archive.ReplayVersion,
         };
@@ -85,7 +84,7 @@ sealed class GatewayReader(ReplayEnvelope envelope)
     {
         // Replay data is not decrypted here. The slice is copied into its own reader that carries
         // the same version settings.
-        var ar = new Unreal.Core.BinaryReader(archive.ReadMemory(size))
+        return new Unreal.Core.BinaryReader(archive.ReadMemory(size))
         {
             EngineNetworkVersion = archive.EngineNetworkVersion,
             NetworkVersion = archive.NetworkVersion,
@@ -93,7 +92,6 @@ sealed class GatewayReader(ReplayEnvelope envelope)
             ReplayVersion = archive.ReplayVersion,
             NetworkReplayVersion = archive.NetworkReplayVersion,
         };
-        return ar;
     }
 
     public override void ReadReplayData(FArchive archive, int size)
@@ -113,7 +111,7 @@ sealed class GatewayReader(ReplayEnvelope envelope)
         // one millisecond. Each frame must also consume at least one byte, which prevents endless
         // loops on empty data.
         if (archive.IsError || archive.Position <= offset || !float.IsFinite(frameTime) ||
-            frameTime < lastFrame || frameTime > (e.DurationMs + 1u) / 1000.0)
+            frameTime < lastFrame || frameTime > (envelope.DurationMs + 1u) / 1000.0)
             throw new InvalidDataException($"Cannot safely read replay chunk {chunks}, frame byte {offset}.");
         lastFrame = frameTime;
         FrameCount++;
@@ -260,8 +258,8 @@ sealed class GatewayReader(ReplayEnvelope envelope)
     {
         if (group is DinosaurMovement movement && activeChannels.TryGetValue(channel, out var track))
         {
-            if (movement.ReplicatedMovement?.Value is { } movement_value)
-                Add(track, movement_value.Location, movement_value.Rotation.Yaw, "movement");
+            if (movement.ReplicatedMovement?.Value is { } movementValue)
+                Add(track, movementValue.Location, movementValue.Rotation.Yaw, "movement");
             ObservePawnIdentity(track, movement, CurrentTimeSeconds);
         }
         else if (group is GatewayPlayerState { PlayerNamePrivate: { } name } &&
