@@ -8,7 +8,7 @@ using Unreal.Core.Models;
 using Unreal.Core.Models.Enums;
 
 /// <summary>
-/// Instances are single-use. All counters and maps accumulate over one parse, and BuildTrack is
+/// Instances are single-use. All counters and maps accumulate over one parse, and BuildTimeline is
 /// valid only after the whole replay has been read.
 /// </summary>
 sealed class GatewayReader(ReplayEnvelope envelope)
@@ -39,7 +39,7 @@ sealed class GatewayReader(ReplayEnvelope envelope)
 
     public int FrameCount { get; private set; }
 
-    public Timeline BuildTrack(double recordedDuration)
+    public Timeline BuildTimeline(double recordedDuration)
     {
         // The header chunk count must match the chunks read. At least one frame must exist, and
         // the caller's duration must equal the header's milliseconds divided by 1000.
@@ -136,17 +136,17 @@ sealed class GatewayReader(ReplayEnvelope envelope)
 
     public override void ReadNetFieldExports(FArchive archive)
     {
-        var networkProtocolVersion = archive.ReadIntPacked();
-        if (networkProtocolVersion > MaxExports)
+        var exportCount = archive.ReadIntPacked();
+        if (exportCount > MaxExports)
             throw new InvalidDataException("Too many native field exports in one frame.");
-        for (var i = 0; i < networkProtocolVersion; i++)
+        for (var i = 0; i < exportCount; i++)
         {
             var pathNameIndex = archive.ReadIntPacked();
-            var bunch = archive.ReadIntPacked();
-            if (bunch > 1 || archive.IsError)
+            var exported = archive.ReadIntPacked();
+            if (exported > 1 || archive.IsError)
                 throw new InvalidDataException("Invalid native export header.");
             var group = _netGuidCache.GetNetFieldExportGroupFromIndex(pathNameIndex);
-            if (bunch == 1)
+            if (exported == 1)
             {
                 var descriptionStart = archive.Position;
                 var length = archive.ReadInt32();

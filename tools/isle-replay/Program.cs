@@ -43,7 +43,7 @@ internal class Program
             Replay replay = reader.ReadReplay(archive);
             // Duration is converted from milliseconds to seconds, for example 90500 ms becomes
             // 90.5.
-            Timeline timeline = reader.BuildTrack(replay.Info.LengthInMs / 1000.0);
+            Timeline timeline = reader.BuildTimeline(replay.Info.LengthInMs / 1000.0);
             JsonSerializerOptions options = new()
             {
                 PropertyNamingPolicy = JsonNamingPolicy.SnakeCaseLower
