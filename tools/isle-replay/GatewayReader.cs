@@ -24,6 +24,8 @@ sealed class GatewayReader(ReplayEnvelope envelope)
     private const int MaxFrames = 1_000_000;
     private const int MaxPlayerEvents = 100_000;
     private const int MaxPlayerStates = 4096;
+    private const int MaxExportGroups = 4096;
+    private const int MaxPathLength = 4096;
     private const string PlayerStateClass = "BP_PlayerState_C";
 
     private readonly HashSet<string> dinosaurClasses = [];
@@ -151,8 +153,8 @@ sealed class GatewayReader(ReplayEnvelope envelope)
                 var descriptionStart = archive.Position;
                 var length = archive.ReadInt32();
                 // The length is only peeked and the position is rewound, so ReadFString reads it
-                // again. Negative lengths mark UTF-16 strings, hence the asymmetric bounds.
-                if (length is < -4096 or > MaxPlayerStates)
+                // again. Negative lengths mark UTF-16 strings, so the bound holds for either sign.
+                if (length is < -MaxPathLength or > MaxPathLength)
                     throw new InvalidDataException("Native field path is too long.");
                 archive.Seek(descriptionStart, SeekOrigin.Begin);
                 var pathName = archive.ReadFString();
@@ -161,7 +163,7 @@ sealed class GatewayReader(ReplayEnvelope envelope)
                     throw new InvalidDataException("Invalid native property table size.");
                 if (!_netGuidCache.NetFieldExportGroupMap.TryGetValue(pathName, out group))
                 {
-                    if (_netGuidCache.NetFieldExportGroupMap.Count >= MaxPlayerStates ||
+                    if (_netGuidCache.NetFieldExportGroupMap.Count >= MaxExportGroups ||
                         exportSlots + numExports > MaxTotalExportSlots)
                         throw new InvalidDataException("Too many native property tables.");
                     exportSlots += numExports;
