@@ -32,7 +32,7 @@ sealed class GatewayReader(ReplayEnvelope envelope)
     private readonly Dictionary<uint, ActorTrack> activeChannels = [];
     private readonly Dictionary<uint, int> generations = [];
     private readonly List<ActorTrack> tracks = [];
-    private readonly Dictionary<uint, string> playerNames = [];
+    private readonly Dictionary<uint, string?> playerNames = [];
     private int positions, playerEvents;
     private bool playerInfoChanged;
     private int chunks;
@@ -284,7 +284,7 @@ sealed class GatewayReader(ReplayEnvelope envelope)
             }
     }
 
-    internal void ObservePlayerStateName(uint guid, string name)
+    internal void ObservePlayerStateName(uint guid, string? name)
     {
         var known = playerNames.TryGetValue(guid, out var previous);
         if (known && previous == name) return;

@@ -206,7 +206,7 @@ internal sealed record ReplayEnvelope(
     }
 }
 
-internal sealed record PlayerEvent(double T, string Name, string SteamId);
+internal sealed record PlayerEvent(double T, string? Name, string? SteamId);
 
 internal sealed record ActorTrack(string Id, uint Guid, string Name, double StartedS)
 {
