@@ -206,7 +206,7 @@ sealed class GatewayReader(ReplayEnvelope envelope)
     {
         // Every object export's length is checked against the buffer before the base reader parses
         // them. The position is then rewound so the base reader sees the unchanged data.
-        var packet = archive.Position;
+        var start = archive.Position;
         var count = archive.ReadIntPacked();
         if (count > MaxExports)
             throw new InvalidDataException("Too many native object exports in one frame.");
@@ -217,7 +217,7 @@ sealed class GatewayReader(ReplayEnvelope envelope)
                 throw new InvalidDataException("Invalid native object export size.");
             archive.SkipBytes(length);
         }
-        archive.Seek(packet, SeekOrigin.Begin);
+        archive.Seek(start, SeekOrigin.Begin);
         base.ReadNetExportGuids(archive);
     }
 
